@@ -1,17 +1,27 @@
 /*
  * Base of the board stand-ins: an ISerialLink in memory, for boards we don't have. What a board
  * answers waits in a queue until the flasher reads it; with nothing to read, Read waits out its
- * timeout and returns 0, as a real port does. Program writes flash the way flash is written:
+ * timeout and returns 0, as a real port does. Each board has its own flash, and Program writes it the way flash is written:
  * it can only clear bits, so a region that was not erased first comes out wrong.
  */
 namespace FanGuardianUpdater.Core;
 
 /// <summary>An in-memory serial link that a board stand-in answers through.</summary>
-public abstract class BoardLink(string name) : ISerialLink
+public abstract class BoardLink : ISerialLink
 {
     readonly Queue<byte> _out = new();
 
-    public string Name => name;
+    protected BoardLink(string name, int flashSize)
+    {
+        Name = name;
+        Flash = new byte[flashSize];
+        Array.Fill(Flash, (byte)0xFF);
+    }
+
+    public string Name { get; }
+
+    /// <summary>The board's flash, erased (0xFF) until written.</summary>
+    public byte[] Flash { get; }
 
     /// <summary>Takes what the flasher sends; the board answers through Send.</summary>
     public abstract void Write(byte[] data);
@@ -49,8 +59,8 @@ public abstract class BoardLink(string name) : ISerialLink
     public void Dispose() { }
 
     /// <summary>Writes data into flash at the address, clearing bits only.</summary>
-    protected static void Program(byte[] flash, long address, ReadOnlySpan<byte> data)
+    protected void Program(long address, ReadOnlySpan<byte> data)
     {
-        for (int i = 0; i < data.Length; i++) flash[address + i] &= data[i];
+        for (int i = 0; i < data.Length; i++) Flash[address + i] &= data[i];
     }
 }

@@ -25,10 +25,8 @@ public class EspRomBoard : BoardLink
     int _blocks;
     int _nextSeq;
 
-    public EspRomBoard() : base("ESP32-S3 stand-in") => Array.Fill(Flash, (byte)0xFF);
-
-    /// <summary>The chip's 16 MiB of SPI flash, erased (0xFF) until written.</summary>
-    public byte[] Flash { get; } = new byte[16 * 1024 * 1024];
+    /// <summary>16 MiB of SPI flash.</summary>
+    public EspRomBoard() : base("ESP32-S3 stand-in", 16 * 1024 * 1024) { }
 
     public override void Write(byte[] data)
     {
@@ -92,7 +90,7 @@ public class EspRomBoard : BoardLink
             _compressed.Position = 0;
             using var inflated = new MemoryStream();
             using (var zlib = new ZLibStream(_compressed, CompressionMode.Decompress)) zlib.CopyTo(inflated);
-            Program(Flash, _writeAt, inflated.ToArray());
+            Program(_writeAt, inflated.ToArray());
             return 0;
         }
         catch (InvalidDataException) { return InflateFailed; }

@@ -44,7 +44,7 @@ sealed class ProgressRecorder : IProgress<FlashProgress>
     public void Report(FlashProgress value) => Seen.Add(value);
 }
 
-sealed class SilentBoard() : BoardLink("silent board")
+sealed class SilentBoard() : BoardLink("silent board", 0)
 {
     public override void Write(byte[] data) { }
 }
