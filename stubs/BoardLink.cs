@@ -1,8 +1,8 @@
 /*
  * Base of the board stand-ins: an ISerialLink in memory, for boards we don't have. What a board
  * answers waits in a queue until the flasher reads it; with nothing to read, Read waits out its
- * timeout and returns 0, as a real port does. Each board has its own flash, and Program writes it the way flash is written:
- * it can only clear bits, so a region that was not erased first comes out wrong.
+ * timeout and returns 0, as a real port does. Each board has its own flash, which Program writes
+ * the way flash is written: it can only clear bits, so a region not erased first comes out wrong.
  */
 namespace FanGuardianUpdater.Core;
 
