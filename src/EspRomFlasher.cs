@@ -89,7 +89,7 @@ public sealed class EspRomFlasher
             throw new FlashException("This file doesn't look like a complete FanGuardian Display image (expected a merged ESP32-S3 .bin that starts with the bootloader).");
         // Bytes 12 and 13 hold the chip ID low byte first; for example 0x09, 0x00 gives 9.
         ushort chip = (ushort)(image[12] | (image[13] << 8));
-        if (chip != 9)
+        if (chip != Esp32S3Magic)
             throw new FlashException($"This image was built for a different chip (chip ID {chip}); the FanGuardian Display uses an ESP32-S3.");
         if (image.Length > 32 * 1024 * 1024)
             throw new FlashException("The firmware file is larger than the display's flash.");
